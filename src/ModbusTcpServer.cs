@@ -65,6 +65,7 @@ namespace ModbusSlave
         {
             try
             {
+                WorkerThread.Join(1000);
                 TcpSlave.Dispose();
                 if (WorkerThread.IsAlive) WorkerThread.Abort();
             }

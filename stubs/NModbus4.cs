@@ -1,4 +1,4 @@
-// Stand-in for NModbus4: Debian's libmodbus (libmodbus5) does the Modbus work.
+// Stand-in for NModbus4: Debian's libmodbus does the Modbus work.
 using System;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -64,7 +64,6 @@ namespace Modbus.Device
             modbus_set_socket(context, (int)master.Handle);
             byte[] request = new byte[260];
             int length;
-            // Unbound once Dispose stops the listener.
             while ((length = modbus_receive(context, request)) > 0 && Listener.Server.IsBound)
                 modbus_reply(context, request, length, DataStore);
             modbus_free(context);

@@ -10,7 +10,10 @@ namespace ModbusSlave.Tests
         [Fact]
         public void ServesUntilEndThread()
         {
-            ModbusTcpServer server = new ModbusTcpServer(new ModbusInterface("plc", 1, "127.0.0.1", 15020));
+            ModbusInterface plc = new ModbusInterface("plc", 1, "127.0.0.1", 15020);
+            new ModbusTcpServer(plc).EndThread();
+            Thread.Sleep(500);
+            ModbusTcpServer server = new ModbusTcpServer(plc);
             Assert.True(SpinWait.SpinUntil(() => server.isSlaveCreated, 5000));
             using (TcpClient master = new TcpClient("127.0.0.1", 15020) { ReceiveTimeout = 5000 })
             {
