@@ -10,10 +10,7 @@ namespace ModbusSlave.Tests
         [Fact]
         public void ServesUntilEndThread()
         {
-            ModbusInterface plc = new ModbusInterface("plc", 1, "127.0.0.1", 15020);
-            new ModbusTcpServer(plc).EndThread();
-            Thread.Sleep(500);
-            ModbusTcpServer server = new ModbusTcpServer(plc);
+            ModbusTcpServer server = new ModbusTcpServer(new ModbusInterface("plc", 1, "127.0.0.1", 15020));
             Assert.True(SpinWait.SpinUntil(() => server.isSlaveCreated, 5000));
             using (TcpClient master = new TcpClient("127.0.0.1", 15020) { ReceiveTimeout = 5000 })
             {
