@@ -1,4 +1,4 @@
-// Stand-in for NModbus4: Debian's libmodbus (libmodbus5) does the Modbus work.
+// Stand-in for NModbus4: Debian's libmodbus does the Modbus work.
 using System;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
