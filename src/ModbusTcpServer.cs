@@ -58,7 +58,7 @@ namespace ModbusSlave
         }
 
         /// <summary>
-        /// TcpSlave is null if creation failed before line 43 finished; the empty catch absorbs
+        /// TcpSlave is null if creation failed before CreateTcp finished; the empty catch absorbs
         /// that.
         /// </summary>
         public void EndThread()
